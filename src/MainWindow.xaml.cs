@@ -59,6 +59,7 @@ namespace AppInfoRelay
 
         private async void Border_Drop(object sender, DragEventArgs e)
         {
+            e.Handled = true;
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 var files = e.Data.GetData(DataFormats.FileDrop) as string[];
