@@ -1,0 +1,7 @@
+namespace AppInfoRelay
+{
+    public class AppSubmissionApplication : AppInfo
+    {
+        public string SignerInfo { get; set; }
+    }
+}
