@@ -55,8 +55,8 @@ namespace AppInfoRelay
             }
 
             // Send a lightweight GET probe to the AppLocker endpoint using Basic Auth
-            // and the user-supplied ApiKey header. A 401/403 response means the
-            // credentials/key were accepted/rejected; connectivity failures (network,
+            // and the user-supplied ApiKey header. Only a success response means the
+            // credentials/key were accepted; a 401/403 and connectivity failures (network,
             // timeout, DNS) leave us on the login screen.
             try
             {
@@ -75,13 +75,12 @@ namespace AppInfoRelay
                     client.DefaultRequestHeaders.Add("CustomerId", customerID);
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                    string probeUrl = endpointUrl.TrimEnd('/') + "/api/CustMngAppLocker";
+                    string probeUrl = endpointUrl.TrimEnd('/');
+                    if (!probeUrl.EndsWith("/api/CustMngAppLocker", StringComparison.OrdinalIgnoreCase)) probeUrl += "/api/CustMngAppLocker";
 
                     using (HttpResponseMessage response = await client.GetAsync(probeUrl).ConfigureAwait(false))
                     {
-                        if (response.IsSuccessStatusCode ||
-                            response.StatusCode == HttpStatusCode.Unauthorized ||
-                            response.StatusCode == HttpStatusCode.Forbidden)
+                        if (response.IsSuccessStatusCode)
                         {
                             Dispatcher.Invoke(new Action(() =>
                             {

@@ -276,7 +276,8 @@ namespace AppInfoRelay
                                        this.endpointUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
                         ? this.endpointUrl
                         : "https://" + this.endpointUrl;
-                    string apiUrl = endpoint.TrimEnd('/') + "/api/CustMngAppLocker";
+                    string apiUrl = endpoint.TrimEnd('/');
+                    if (!apiUrl.EndsWith("/api/CustMngAppLocker", StringComparison.OrdinalIgnoreCase)) apiUrl += "/api/CustMngAppLocker";
 
                     using (HttpResponseMessage response = await httpClient.PostAsync(apiUrl, content))
                     {
