@@ -33,14 +33,14 @@ namespace AppInfoRelay
         private readonly string endpointUrl;
         private readonly List<AppInfo> appList = new List<AppInfo>();
 
-        public MainWindow(string apiKey, string username, string password, string customerID, string endpointurl)
+        public MainWindow(string apiKey, string username, string password, string customerID, string endpointUrl)
         {
             InitializeComponent();
             this.apiKey = apiKey;
             this.username = username;
             this.password = password;
             this.customerID = customerID;
-            this.endpointUrl = endpointurl;
+            this.endpointUrl = endpointUrl;
         }
 
         private void BackButton_Click(object sender, RoutedEventArgs e)
