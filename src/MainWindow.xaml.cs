@@ -339,16 +339,16 @@ namespace AppInfoRelay
             return appName;
         }
 
-        private string GetFileDescription(string fileDescription, string appName, string internalName, string productName)
+        private string GetFileDescription(string fileDescription, string fileName, string internalName, string productName)
         {
             if (!string.IsNullOrWhiteSpace(fileDescription))
             {
                 return fileDescription;
             }
 
-            if (!string.IsNullOrWhiteSpace(appName))
+            if (!string.IsNullOrWhiteSpace(fileName))
             {
-                return System.IO.Path.GetFileNameWithoutExtension(appName);
+                return System.IO.Path.GetFileNameWithoutExtension(fileName);
             }
 
             if (!string.IsNullOrWhiteSpace(productName))
