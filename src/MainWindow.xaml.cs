@@ -335,8 +335,7 @@ namespace AppInfoRelay
 
         private string GetAppName(string filePath)
         {
-            var appName = Path.GetFileNameWithoutExtension(filePath);
-            return appName;
+            return Path.GetFileNameWithoutExtension(filePath);
         }
 
         private string GetFileDescription(string fileDescription, string fileName, string internalName, string productName)
